@@ -358,7 +358,7 @@ namespace Veltefen.Unity.Q3dPlayer
 	                                                ushort u = BitConverter.ToUInt16(buffer, ++bi);
 	                                                bi += 2;
 	                                                ushort w = BitConverter.ToUInt16(buffer, bi);
-	                                                bi += 2;
+	                                                bi += 1;
 
 	                                                frame.Uvs[vIndex] = new Vector2(u / 65535.0F, w / 65535.0F);
 

@@ -468,6 +468,7 @@ namespace Veltefen.Unity.Q3dPlayer
                                                         GetComponent<Renderer>().material.mainTexture =
                                                                 frameToDisplay.PooledTexture.Texture;
                                                         mesh.uv = frameToDisplay.Uvs;
+                                                        if (fileReader.HasColor) mesh.colors32 = frameToDisplay.Colors;
                                                 }
                                                 else
                                                 {
