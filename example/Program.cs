@@ -12,13 +12,7 @@ public static class Program
 {
     public static void Main(string[] args)
     {
-        var gameObject = new GameObject("Q3D Player");
-        gameObject.AddComponent<MeshFilter>();
-        gameObject.AddComponent<Renderer>();
-        var player = gameObject.AddComponent<Q3dPlayer>();
-        player.ColoredMaterial = new Material { name = "Colored" };
-        player.TexturedMaterial = new Material { name = "Textured" };
-
+        var player = CreatePlayer();
         double seconds = 3;
         foreach (var arg in args)
         {
@@ -32,8 +26,36 @@ public static class Program
             field.SetValue(player, Convert.ChangeType(parts[1], field.FieldType, CultureInfo.InvariantCulture));
         }
 
-        var mesh = gameObject.GetComponent<MeshFilter>().mesh;
+        var mesh = player.GetComponent<MeshFilter>().mesh;
         Vector3[] shown = mesh.vertices;
+        Run(seconds, elapsed =>
+        {
+            if (mesh.vertices != shown)
+            {
+                shown = mesh.vertices;
+                Console.WriteLine(FormattableString.Invariant(
+                    $"{elapsed:F2}s: {shown.Length} vertices, {mesh.triangles.Length / 3} triangles, first vertex {(shown.Length > 0 ? shown[0].ToString() : "-")}"));
+            }
+        });
+
+        UnityEngine.Object.Destroy(player.gameObject);
+    }
+
+    // the scene: a GameObject with a MeshFilter, a Renderer and the player, which has its two materials
+    public static Q3dPlayer CreatePlayer()
+    {
+        var gameObject = new GameObject("Q3D Player");
+        gameObject.AddComponent<MeshFilter>();
+        gameObject.AddComponent<Renderer>();
+        var player = gameObject.AddComponent<Q3dPlayer>();
+        player.ColoredMaterial = new Material { name = "Colored" };
+        player.TexturedMaterial = new Material { name = "Textured" };
+        return player;
+    }
+
+    // the engine: runs the player loop at about 60 frames a second, calling afterFrame with the seconds passed
+    public static void Run(double seconds, Action<double> afterFrame)
+    {
         var clock = Stopwatch.StartNew();
         var last = clock.Elapsed;
         while (clock.Elapsed.TotalSeconds < seconds)
@@ -41,15 +63,8 @@ public static class Program
             Time.deltaTime = (float)(clock.Elapsed - last).TotalSeconds;
             last = clock.Elapsed;
             PlayerLoop.RunFrame();
-            if (mesh.vertices != shown)
-            {
-                shown = mesh.vertices;
-                Console.WriteLine(FormattableString.Invariant(
-                    $"{clock.Elapsed.TotalSeconds:F2}s: {shown.Length} vertices, {mesh.triangles.Length / 3} triangles, first vertex {(shown.Length > 0 ? shown[0].ToString() : "-")}"));
-            }
+            afterFrame(clock.Elapsed.TotalSeconds);
             Thread.Sleep(16);
         }
-
-        UnityEngine.Object.Destroy(gameObject);
     }
 }

@@ -93,12 +93,21 @@ namespace UnityEngine
             return PlayerLoop.Start(this, routine);
         }
 
-        // calls the behaviour's message (Awake, Start, Update, OnDestroy) when it has one
+        // calls the behaviour's message (Awake, Start, Update, OnDestroy) when it has one; as in Unity, an
+        // exception that it throws is logged and the loop goes on
         internal object SendMessage(string methodName)
         {
             var method = GetType().GetMethod(methodName,
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            return method?.Invoke(this, BindingFlags.DoNotWrapExceptions, null, null, null);
+            try
+            {
+                return method?.Invoke(this, null);
+            }
+            catch (TargetInvocationException exception)
+            {
+                Debug.LogError(exception.InnerException);
+                return null;
+            }
         }
     }
 
