@@ -85,6 +85,7 @@ namespace Veltefen.Unity.Q3dPlayer.Tests
             player.Stop();
             Assert.Equal(Q3dPlayer.Q3DStateEnum.ReadyToPlay, player.State);
             Assert.Empty(player.GetComponent<MeshFilter>().mesh.vertices);
+            Assert.Empty(Host.Run(player, 0.15));
             player.Play();
             Assert.Equal(0, Host.Run(player, 0.1)[0].Number);
 
