@@ -92,7 +92,7 @@ namespace Veltefen.Unity.Q3dPlayer.Tests
         public void TheAudioTrackDrivesTheClock()
         {
             var writer = new Q3dWriter { Flags = 0x01, Audio = Enumerable.Range(0, 4000).Select(n => (short)(8 * n - 16000)).ToArray() };
-            var player = Host.Create(new Q3dWriter { Flags = 0x01, Audio = writer.Audio }.Save(
+            var player = Host.Create(writer.Save(
                 Enumerable.Range(0, 5).Select(f => Host.Frame(f, 0.1 * f)).ToArray()));
 
             Host.Run(player, 0.05);

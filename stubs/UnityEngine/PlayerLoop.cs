@@ -81,7 +81,7 @@ namespace UnityEngine
         {
             foreach (var coroutine in coroutines.ToArray())
             {
-                if (!coroutine.done && coroutines.Contains(coroutine) && ready(coroutine.waitingFor))
+                if (coroutines.Contains(coroutine) && ready(coroutine.waitingFor))
                 {
                     Step(coroutine);
                 }
