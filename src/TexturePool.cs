@@ -58,6 +58,7 @@ namespace Veltefen.Unity.Q3dPlayer
 	                        {
 	                                TextureLoader.UnregisterTextureFromUnity(pluginIndex);
 	                        }
+	                        UnityEngine.Object.Destroy(Texture);
 	                }
 	        }
 

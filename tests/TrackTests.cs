@@ -66,6 +66,7 @@ namespace Veltefen.Unity.Q3dPlayer.Tests
             var shown = Host.Run(player, 0.4);
             UnityEngine.Object.Destroy(player.gameObject);
 
+            Assert.Equal(IntPtr.Zero, player.TexturedMaterial.mainTexture.GetNativeTexturePtr());
             Assert.Equal(new[] { 0, 1 }, shown.Select(s => s.Number));
             foreach (var s in shown)
             {

@@ -141,6 +141,13 @@ namespace UnityEngine
         {
             return pixels;
         }
+
+        // Destroy frees the pixel memory; a destroyed texture has no native texture
+        internal void Release()
+        {
+            Marshal.FreeHGlobal(pixels);
+            pixels = IntPtr.Zero;
+        }
     }
 
     public class Texture2D : Texture

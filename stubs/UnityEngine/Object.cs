@@ -28,6 +28,10 @@ namespace UnityEngine
                     behaviour.SendMessage("OnDestroy");
                 }
             }
+            else if (obj is Texture texture)
+            {
+                texture.Release();
+            }
         }
     }
 
