@@ -368,7 +368,7 @@ namespace Veltefen.Unity.Q3dPlayer
                                 yield return null;
                         }
 
-                        if (www.bytes.Length > 0)
+                        if (string.IsNullOrEmpty(www.error) && www.bytes.Length > 0)
                         {
                                 downloadProgress = 100;
                                 Debug.Log("Download .Q3D complete, saving...");

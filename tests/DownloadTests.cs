@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
@@ -13,7 +14,7 @@ namespace Veltefen.Unity.Q3dPlayer.Tests
     {
         private int requests;
 
-        // serves the recording at /rec.q3d on 127.0.0.1, and 404 for anything else
+        // serves the recording at /rec.q3d on 127.0.0.1, and 404 with a page for anything else
         private string Serve(byte[] recording)
         {
             var free = new TcpListener(IPAddress.Loopback, 0);
@@ -30,7 +31,7 @@ namespace Veltefen.Unity.Q3dPlayer.Tests
                     var context = await listener.GetContextAsync();
                     Interlocked.Increment(ref requests);
                     context.Response.StatusCode = context.Request.Url.AbsolutePath == "/rec.q3d" ? 200 : 404;
-                    context.Response.OutputStream.Write(context.Response.StatusCode == 200 ? recording : new byte[0]);
+                    context.Response.OutputStream.Write(context.Response.StatusCode == 200 ? recording : Encoding.ASCII.GetBytes("Not found"));
                     context.Response.Close();
                 }
             });

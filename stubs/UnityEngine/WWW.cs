@@ -29,6 +29,7 @@ namespace UnityEngine
         private readonly Task<byte[]> download;
         private long received;
         private long expected = -1;
+        private string status;
 
         public WWW(string url)
         {
@@ -45,17 +46,26 @@ namespace UnityEngine
             get { return isDone ? 1 : expected > 0 ? (float)Interlocked.Read(ref received) / expected : 0; }
         }
 
-        // the response's body, empty when the request failed
+        // the response's body, also for an HTTP error status; empty when no response came
         public byte[] bytes
         {
             get { return download.IsCompletedSuccessfully ? download.Result : new byte[0]; }
+        }
+
+        // null when the download succeeded, else the HTTP status or the reason that no response came
+        public string error
+        {
+            get { return download.IsFaulted ? download.Exception.InnerException.Message : status; }
         }
 
         private async Task<byte[]> Download(string url)
         {
             using (var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancel.Token))
             {
-                response.EnsureSuccessStatusCode();
+                if (!response.IsSuccessStatusCode)
+                {
+                    status = (int)response.StatusCode + " " + response.ReasonPhrase;
+                }
                 expected = response.Content.Headers.ContentLength ?? -1;
                 var body = new MemoryStream();
                 var stream = await response.Content.ReadAsStreamAsync(cancel.Token);
