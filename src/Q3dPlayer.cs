@@ -173,7 +173,7 @@ namespace Veltefen.Unity.Q3dPlayer
 
                 void OnDestroy()
                 {
-                        if (playThread != null && State == Q3DStateEnum.Playing)
+                        if (playThread != null && (State == Q3DStateEnum.Playing || State == Q3DStateEnum.Paused))
                         {
                                 Stop();
 
@@ -181,11 +181,11 @@ namespace Veltefen.Unity.Q3dPlayer
                                 {
                                         playThread.Abort();
                                 }
+                        }
 
-                                if (fileReader != null)
-                                {
-                                        fileReader.Close();
-                                }
+                        if (fileReader != null)
+                        {
+                                fileReader.Close();
                         }
 
                 }
@@ -258,6 +258,11 @@ namespace Veltefen.Unity.Q3dPlayer
                 {
                         if (state == Q3DStateEnum.ReadyToPlay) // begin playing
                         {
+                                if (playThread != null)
+                                {
+                                        playThread.Join();
+                                }
+
                                 State = Q3DStateEnum.Playing;
                                 if (fileReader.HasAudio && audioSource != null)
                                 {
@@ -436,7 +441,7 @@ namespace Veltefen.Unity.Q3dPlayer
                                                         int msToWait = (int)(1000 * (frame.TimeStamp - currentTime));
                                                         if (msToWait > 0)
                                                         {
-                                                                Thread.Sleep(Math.Max(msToWait, 50));
+                                                                Thread.Sleep(Math.Min(msToWait, 50));
                                                         }
                                                 }
                                         }

@@ -89,9 +89,41 @@ namespace Veltefen.Unity.Q3dPlayer.Tests
             player.Play();
             Assert.Equal(0, Host.Run(player, 0.1)[0].Number);
 
+            // the worker still waiting for a frame of the file before doesn't go on beside the new one
+            player.OpenFile(new Q3dWriter().Save(Host.Frame(5, 0), Host.Frame(6, 0.3)));
+            player.Play();
+            Assert.Equal(new[] { 5, 6 }, Host.Run(player, 0.4).Select(s => s.Number).Take(2));
+
             player.CloseFile();
             Assert.Equal(Q3dPlayer.Q3DStateEnum.Default, player.State);
             UnityEngine.Object.Destroy(player.gameObject);
+        }
+
+        [Fact]
+        public void ShowsFramesDueSoonerThanFiftyMillisecondsOnTime()
+        {
+            var player = Host.Create(Host.Recording(Enumerable.Range(0, 120).Select(f => f * 0.01).ToArray()), p => p.repeat = false);
+
+            var shown = Host.Run(player, 1);
+            UnityEngine.Object.Destroy(player.gameObject);
+
+            // a worker that waited 50 ms for each frame would show 21 at most
+            Assert.InRange(shown.Select(s => s.Number).Distinct().Count(), 30, 100);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void DestroyingAReadyOrPausedPlayerClosesTheFile(bool paused)
+        {
+            var recording = Host.Recording(0, 0.1);
+            var player = Host.Create(recording, p => p.autoStart = paused);
+            Host.Run(player, 0.05);
+            player.Pause();
+
+            UnityEngine.Object.Destroy(player.gameObject);
+
+            File.Open(recording, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Theory]
