@@ -420,24 +420,19 @@ namespace Veltefen.Unity.Q3dPlayer
 
 	        public double SkipFrame()
 	        {
-                        var timeStamp = 0.0;
-                        
 	                if (binaryReader.ReadInt32() == -1)
 	                {
 	                        return -1;
 	                }
 
-	                timeStamp = binaryReader.ReadDouble();
+	                var timeStamp = binaryReader.ReadDouble();
                         
 	                int vertexCount = binaryReader.ReadInt32();
 
-	                var compressorType = binaryReader.ReadInt32();
-	                float resolution = binaryReader.ReadSingle();
-
-	                int maxVertices = Mathf.Min(ushort.MaxValue, vertexCount);
+	                binaryReader.ReadInt32();
+	                binaryReader.ReadSingle();
 
 	                int vIndex = 0;
-	                byte[] buffer = null;
 
 	                // 3 for position (delta compressed) + 3 for color + 4 if uv
 	                int blockSize = 6;
@@ -453,18 +448,17 @@ namespace Veltefen.Unity.Q3dPlayer
 	                        }
 	                }
 
-	                float scale = resolution / 256.0f;
 	                while (vIndex < vertexCount)
 	                {
-	                        var i = binaryReader.ReadInt32();
-	                        var j = binaryReader.ReadInt32();
-	                        var k = binaryReader.ReadInt32();
+	                        binaryReader.ReadInt32();
+	                        binaryReader.ReadInt32();
+	                        binaryReader.ReadInt32();
 
 	                        var count = binaryReader.ReadInt32();
 
 	                        vIndex += count;
 
-	                        buffer = binaryReader.ReadBytes(blockSize * count);
+	                        binaryReader.ReadBytes(blockSize * count);
 	                }
 
 	                var indexCount = binaryReader.ReadInt32();
