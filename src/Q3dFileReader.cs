@@ -382,8 +382,8 @@ namespace Veltefen.Unity.Q3dPlayer
 	                binaryReader.Read(indexBuffer, 0, indexBuffer.Length);
 
 	                var longIndexCount = binaryReader.ReadInt32();
-	                var longindexBuffer = new byte[12 * longIndexCount];
-	                binaryReader.Read(longindexBuffer, 0, longindexBuffer.Length);
+	                var longIndexBuffer = new byte[12 * longIndexCount];
+	                binaryReader.Read(longIndexBuffer, 0, longIndexBuffer.Length);
 
 	                frame.Indices = new int[3 * indexCount];
 	                frame.IndicesLong = new int[3 * longIndexCount];
@@ -401,8 +401,8 @@ namespace Veltefen.Unity.Q3dPlayer
 	                iimax = longIndexCount * 3;
 	                while (ii < iimax)
 	                {
-	                        frame.IndicesLong[ii++] = longindexBuffer[bii++] + (longindexBuffer[bii++] << 8)
-	                                                  + (longindexBuffer[bii++] << 16) + (longindexBuffer[bii++] << 24);
+	                        frame.IndicesLong[ii++] = longIndexBuffer[bii++] + (longIndexBuffer[bii++] << 8)
+	                                                  + (longIndexBuffer[bii++] << 16) + (longIndexBuffer[bii++] << 24);
 	                }
 
 	                if (HasTexture)
