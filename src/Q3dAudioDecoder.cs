@@ -17,13 +17,13 @@ namespace Veltefen.Unity.Q3dPlayer
 	                BitDepth = reader.ReadByte();
 
 	                var length = reader.ReadInt32();
-	                var pcmarray = reader.ReadBytes(length);
+	                var pcmArray = reader.ReadBytes(length);
 
 	                SoundData = new float[length / 2];
 
 	                for (int i = 0; i < length; i+=2)
 	                {
-	                        var value = BitConverter.ToInt16(pcmarray, i) / 32768.0f;
+	                        var value = BitConverter.ToInt16(pcmArray, i) / 32768.0f;
 	                        SoundData[i / 2] = value;
 	                }
 	        }
